@@ -26,7 +26,7 @@ public static class elogService
 
   // Server certificate SHA-256 / DER fingerprint.
   private const string ServerCertificateSha256 =
-      "e7e43796da0356bae685c97c1ee0ed1dd2a70ae67496c74cb6e1aa3b0a82d976";
+      "fb1d700a0a749616ac32c095c31a82eb6f9745ff6502e8f31f1f6b932e6ef851";
 
   /* statistie informacje są wysyłane tylko raz do startu całego setupu na jakimś kompie*/
   private static readonly Dictionary<string, string> PendingStatistics =
@@ -44,7 +44,7 @@ public static class elogService
   {
     lock (Sync)
     {
-      _host = "api.elmetix.example";
+      _host = host;
       _port = port;
     }
 
@@ -370,7 +370,7 @@ public static class elogService
       }
     }
 
-    public TlsCredentials GetClientCredentials(CertificateRequest certificateRequest) => null!;
+    public TlsCredentials GetClientCredentials(Org.BouncyCastle.Tls.CertificateRequest certificateRequest) => null!;
   }
 
   private sealed class SocketTransport : DatagramTransport
