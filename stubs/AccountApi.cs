@@ -33,7 +33,7 @@ internal sealed class AccountApi(string chatHost, int chatPort)
     app.MapGet("/api/account/bootstrap", (HttpRequest request) => WithAccount(request, account =>
         Results.Json(new EViewApiBootstrapResponse
         {
-          Groups = account.Groups, Peers = account.Peers, ChatHost = chatHost, ChatPort = chatPort
+          Groups = [.. account.Groups], Peers = [.. account.Peers], ChatHost = chatHost, ChatPort = chatPort
         })));
     app.MapPost("/api/account/groups", (HttpRequest request, NameBody body) => WithAccount(request, account =>
     {

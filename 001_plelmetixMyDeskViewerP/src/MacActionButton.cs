@@ -53,6 +53,10 @@ internal sealed class MacActionButton : Button
             _pointerOver = false;
             UpdateVisual();
         };
+        PropertyChanged += (_, e) =>
+        {
+            if (e.Property == IsEnabledProperty) UpdateVisual();
+        };
         UpdateVisual();
     }
 

@@ -56,6 +56,8 @@ internal static class MacLocalPreferences
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
+            // Set before writing: the stability log reads the debug switch from here.
+            _values = new Dictionary<string, string>();
             StabilityDiagnostics.Write("Preferences", "Local preferences unreadable: " + ex.Message, "WARN");
         }
 

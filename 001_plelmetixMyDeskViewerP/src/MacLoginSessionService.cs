@@ -71,7 +71,7 @@ internal static class MacLoginSessionService
                 await client.SignOutAsync();
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or EViewApiException or TaskCanceledException)
+        catch (Exception ex)
         {
             StabilityDiagnostics.Write("Session", "Server sign-out failed: " + ex.Message, "WARN");
         }

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using pl.elmetix.eViewCore;
 
 namespace pl.elmetix.MyDeskViewerP;
@@ -49,8 +50,10 @@ internal sealed class MainWindow : Window
         _allowCheckBox.IsCheckedChanged += async (_, _) =>
         {
             if (_updatingAccess) return;
-            await RunAccessAsync(async ct => ShowAllow(await MacMachineAccessService.SetAllowWithoutPasswordAsync(_allowCheckBox.IsChecked == true, ct)),
-                "Access preference saved.");
+            var requested = _allowCheckBox.IsChecked == true;
+            if (!await RunAccessAsync(async ct => ShowAllow(await MacMachineAccessService.SetAllowWithoutPasswordAsync(requested, ct)),
+                    "Access preference saved."))
+                ShowAllow(!requested);
         };
         _aliasBox = InputBox("Custom ID", 220);
         var saveAliasButton = new MacActionButton("Save custom ID", true, 140, 34);
@@ -140,22 +143,24 @@ internal sealed class MainWindow : Window
             _aliasBox.Text = await MacMachineAccessService.GetAliasAsync(_lifetime.Token);
             _accessStatus.Text = "";
         }
-        catch (Exception ex) when (!_lifetime.IsCancellationRequested)
+        catch (Exception ex)
         {
-            SetStatus(_accessStatus, "Could not load this computer's access: " + ex.Message, true);
+            if (!_lifetime.IsCancellationRequested) SetStatus(_accessStatus, "Could not load this computer's access: " + ex.Message, true);
         }
     }
 
-    private async Task RunAccessAsync(Func<CancellationToken, Task> action, string done)
+    private async Task<bool> RunAccessAsync(Func<CancellationToken, Task> action, string done)
     {
         try
         {
             await action(_lifetime.Token);
             SetStatus(_accessStatus, done, false);
+            return true;
         }
-        catch (Exception ex) when (!_lifetime.IsCancellationRequested)
+        catch (Exception ex)
         {
-            SetStatus(_accessStatus, ex.Message, true);
+            if (!_lifetime.IsCancellationRequested) SetStatus(_accessStatus, ex.Message, true);
+            return false;
         }
     }
 
@@ -189,9 +194,14 @@ internal sealed class MainWindow : Window
                 .ToList();
             SetStatus(_computersStatus, $"Signed in as {MacLoginSessionService.Email}.", false);
         }
-        catch (Exception ex) when (!_lifetime.IsCancellationRequested)
+        catch (EViewApiException ex) when (ex.Code == "unauthorized")
         {
-            SetStatus(_computersStatus, "Could not load computers: " + ex.Message, true);
+            // The server no longer knows the saved session: sign in again.
+            await SignOutAsync();
+        }
+        catch (Exception ex)
+        {
+            if (!_lifetime.IsCancellationRequested) SetStatus(_computersStatus, "Could not load computers: " + ex.Message, true);
         }
     }
 
@@ -229,6 +239,8 @@ internal sealed class MainWindow : Window
     {
         await SignOutAsync();
         await SignInAsync();
+        // Queued behind the settings page's own switch, which holds the page busy until it returns.
+        Dispatcher.UIThread.Post(() => _ = _settingsPage.RefreshAsync(), DispatcherPriority.Background);
     }
 
     private static ScrollViewer Page(params Control[] children)

@@ -71,7 +71,11 @@ public class SettingsTests
         debug.IsChecked = false;
         StabilityDiagnostics.Write("Test", "written while off");
         Assert.DoesNotContain("written while off", File.ReadAllText(log));
-        Assert.Contains("\"debugLogging\":\"false\"", File.ReadAllText(Path.Combine(MacLocalPreferences.DataDirectory, "preferences.json")));
+        CheckBox(page, "Force server RELAY (VMware/NAT)").IsChecked = true;
+        Assert.True(Shows(page, "Network route preference saved. Applies to new sessions.") && MacRuntimeDiagnostics.ForceRelayOnly);
+        var preferences = File.ReadAllText(Path.Combine(MacLocalPreferences.DataDirectory, "preferences.json"));
+        Assert.Contains("\"debugLogging\":\"false\"", preferences);
+        Assert.Contains("\"forceRelayOnly\":\"true\"", preferences);
 
         // The marker file turns logging on without the switch; a full log is rotated.
         var marker = Path.Combine(Home, ".debug");
