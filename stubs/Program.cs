@@ -7,7 +7,7 @@ var chatPort = Option("--chat", 5443);
 var logPort = Option("--log", 34871);
 await using var server = StandInServer.Start(httpPort, chatPort, logPort, StandInServer.LoadCertificate());
 Console.WriteLine($"Stand-in server: account API http://localhost:{httpPort}/, chat relay localhost:{chatPort} (TLS), log collector udp {logPort} (DTLS).");
-await Task.Delay(Timeout.Infinite);
+await server.WaitForShutdownAsync();
 
 int Option(string name, int fallback)
 {

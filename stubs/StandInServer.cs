@@ -35,6 +35,9 @@ public sealed class StandInServer : IAsyncDisposable
     return new StandInServer(web, chat, log);
   }
 
+  /// <summary>Ends on Ctrl+C or SIGTERM.</summary>
+  public Task WaitForShutdownAsync() => _web.WaitForShutdownAsync();
+
   public async ValueTask DisposeAsync()
   {
     _log.Dispose();
