@@ -66,11 +66,8 @@ internal sealed class MacActionButton : Button
         set => Content = value;
     }
 
-    public void SetEnabledState(bool enabled)
-    {
-        IsEnabled = enabled;
-        UpdateVisual();
-    }
+    /// <summary>The colours follow through the IsEnabled change handler.</summary>
+    public void SetEnabledState(bool enabled) => IsEnabled = enabled;
 
     private void UpdateVisual()
     {

@@ -39,9 +39,11 @@ internal static class MacLocalPreferences
         if (!OperatingSystem.IsWindows())
             new DirectoryInfo(directory).UnixFileMode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
         var tmp = path + ".tmp";
-        File.WriteAllText(tmp, text);
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        // Created owner-only, so the text is never readable by others, not even before a chmod.
+        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        File.Delete(tmp);
+        using (var writer = new StreamWriter(tmp, options)) writer.Write(text);
         File.Move(tmp, path, true);
     }
 
