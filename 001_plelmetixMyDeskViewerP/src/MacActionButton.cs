@@ -17,17 +17,17 @@ internal sealed class MacActionButton : Button
     private bool _pointerOver;
 
     /// <summary>
-    /// With growToFitText the width is a minimum, so a longer or translated text still fits; the
-    /// fixed-size dialogs pass false and keep the exact width.
+    /// The width is a minimum, so a longer or translated text still fits. With alignLeft the button
+    /// keeps its own width at the left of a vertical panel; the dialogs' footer rows pass false, as
+    /// a horizontal row already gives each button its own width.
     /// </summary>
-    public MacActionButton(string text, bool primary, double width, double height, bool growToFitText = true)
+    public MacActionButton(string text, bool primary, double width, double height, bool alignLeft = true)
     {
         _primary = primary;
         Content = text;
-        if (growToFitText) MinWidth = width;
-        else Width = width;
+        MinWidth = width;
         Height = height;
-        HorizontalAlignment = HorizontalAlignment.Left;
+        if (alignLeft) HorizontalAlignment = HorizontalAlignment.Left;
         Padding = new Thickness(8, 0);
         FontWeight = FontWeight.SemiBold;
         Template = new FuncControlTemplate<MacActionButton>((button, _) => new ContentPresenter

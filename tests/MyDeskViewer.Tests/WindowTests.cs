@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.VisualTree;
 using pl.elmetix.MyDeskViewerP;
 using static MyDeskViewer.Tests.TestEnvironment;
 
@@ -54,6 +55,25 @@ public class WindowTests
         Assert.True(window.IsVisible);
         using var accountApi = MacLoginSessionService.CreateAuthenticatedApi();
         Assert.Empty((await accountApi.GetBootstrapAsync()).Peers);
+    }
+
+    [AvaloniaFact]
+    public void PeerEditorButtonShowsItsWholePolishText()
+    {
+        MacLocalization.SetLanguage("pl", out _);
+        try
+        {
+            var window = new MacPeerEditorWindow(null);
+            window.Show();
+            var label = Button(window, "Dodaj komputer").GetVisualDescendants().OfType<TextBlock>().Single();
+            var shown = label.Bounds.Width;
+            label.Measure(Size.Infinity);
+            Assert.True(label.DesiredSize.Width <= shown, $"{label.DesiredSize.Width} > {shown}");
+        }
+        finally
+        {
+            MacLocalization.SetLanguage("en", out _);
+        }
     }
 
     [AvaloniaFact]
