@@ -14,7 +14,7 @@ internal static class StabilityDiagnostics
     private const long MaxLogBytes = 8L * 1024L * 1024L;
 
     private static readonly Regex KeyValueSecret = new(
-        @"(?i)(\b(?:password|passwd|passphrase|token|access_token|refresh_token|secret|authorization|cookie|cryptokey|p2p_key|guestpass|api_key|apikey|pin)\b\s*[:=]\s*)(?:""[^""]*""|'[^']*'|[^\s,;]+)",
+        @"(?i)(\b(?:password|passwd|passphrase|token|access_token|refresh_token|secret|authorization|cookie|cryptokey|p2p_key|guestpass|api_key|apikey|pin)\b\s*[:=]\s*)(?:""[^""]*""|'[^']*'|(?:(?:Bearer|Basic|AUTH|GUESTPASS|TOKEN|CRYPTOKEY|P2P_KEY)\s+)?[^\s,;]+)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
     private static readonly Regex AuthSecret = new(
         @"(?i)\b(?:Bearer|Basic|AUTH|GUESTPASS|TOKEN|CRYPTOKEY|P2P_KEY)\s+[^\s,;]+",
@@ -133,8 +133,9 @@ internal static class StabilityDiagnostics
             // Newlines become spaces so a message can't forge extra log lines and every entry
             // stays on one line; a null input becomes an empty string.
             var text = (input ?? "").Replace('\r', ' ').Replace('\n', ' ');
-            // Order matters: the key=value pass keeps the key and separator through group 1, and
-            // the auth pass then masks scheme-plus-credential pairs such as "Bearer abc" as a
+            // Order matters: the key=value pass keeps the key and separator through group 1 and
+            // masks a value with its scheme word ("Authorization: Bearer abc"), and the auth pass
+            // then masks the remaining scheme-plus-credential pairs such as "Bearer abc" as a
             // whole.
             text = KeyValueSecret.Replace(text, "$1[REDACTED]");
             text = AuthSecret.Replace(text, "[AUTH REDACTED]");

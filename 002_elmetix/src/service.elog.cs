@@ -252,8 +252,13 @@ public static class elogService
           {
             var data = Encoding.UTF8.GetBytes(statPacket);
 
+            // A statistic over the send limit can never be sent, so it leaves the spool as an
+            // oversized log message is dropped, and the pass goes on.
             if (data.Length > dtls.GetSendLimit())
-              throw new InvalidDataException("Statistics packet exceeds DTLS MTU.");
+            {
+              MarkAcknowledged(statId!);
+              continue;
+            }
 
             dtls.Send(data, 0, data.Length);
 

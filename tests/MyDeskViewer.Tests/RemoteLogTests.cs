@@ -41,6 +41,13 @@ public class RemoteLogTests
         collector.LineReceived += received.Enqueue;
         await TestEnvironment.WaitFor(() => received.Any(x => x.Contains(eventId)), "the statistic", 40);
         await TestEnvironment.WaitFor(() => !File.ReadAllText(SpoolPath).Contains(eventId), "the acknowledged statistic to leave the spool");
+
+        // A statistic too large for one datagram leaves the spool and does not hold up later lines.
+        var largeId = Guid.NewGuid().ToString();
+        Assert.True(elogService.TryEnqueueStatistic(JsonSerializer.Serialize(new { eventId = largeId, data = new string('x', 3000) }), largeId));
+        await TestEnvironment.WaitFor(() => !File.ReadAllText(SpoolPath).Contains(largeId), "the large statistic to leave the spool");
+        await elog.log("RemoteLogTests.cs", "Line", "line after the large statistic", true, "test");
+        await TestEnvironment.WaitFor(() => received.Any(x => x.Contains("line after the large statistic")), "the later log line");
         Trace.Listeners.Remove(trace);
     }
 

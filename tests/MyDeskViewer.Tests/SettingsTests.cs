@@ -67,6 +67,8 @@ public class SettingsTests
         StabilityDiagnostics.Write("Test", "sign-in password=hunter2 done");
         Assert.Contains("password=[REDACTED] done", File.ReadAllText(log));
         Assert.DoesNotContain("hunter2", File.ReadAllText(log));
+        StabilityDiagnostics.Write("Test", "request Authorization: Bearer abc123 sent");
+        Assert.DoesNotContain("abc123", File.ReadAllText(log));
 
         debug.IsChecked = false;
         StabilityDiagnostics.Write("Test", "written while off");
