@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Input;
-using Avalonia.Interactivity;
 using pl.elmetix.eViewCore;
 
 namespace pl.elmetix.MyDeskViewerP;
@@ -99,7 +96,7 @@ internal sealed class MacSettingsPage : Grid
         };
         // Fires only for a user choice; the flag is set while RefreshAsync syncs the box. Saving
         // applies to this Mac only, and the account is not touched.
-        _languageComboBox.SelectionChanged += delegate
+        _languageComboBox.SelectionChanged += (_, _) =>
         {
             if (!_languageChanging && _languageComboBox.SelectedItem is MacLocalization.LanguageOption option)
             {
@@ -133,32 +130,20 @@ internal sealed class MacSettingsPage : Grid
         _saveStatus = MutedText("");
         _mfaStatus = MutedText("Loading 2FA status...");
         _mfaButton = new MacActionButton("Enable 2FA", primary: true, 120.0, 34.0);
-        _mfaButton.Click += async delegate (object? _, RoutedEventArgs _)
-        {
-            await ChangeMfaAsync();
-        };
+        _mfaButton.Click += async (_, _) => await ChangeMfaAsync();
         _saveSettingsButton = new MacActionButton("Save settings", primary: true, 125.0, 34.0);
-        _saveSettingsButton.Click += async delegate (object? _, RoutedEventArgs _)
-        {
-            await SaveSettingsAsync();
-        };
+        _saveSettingsButton.Click += async (_, _) => await SaveSettingsAsync();
         _switchAccountButton = new MacActionButton("Switch account", primary: false, 155.0, 34.0);
-        _switchAccountButton.Click += async delegate (object? _, RoutedEventArgs _)
-        {
-            await SwitchAccountAsync();
-        };
+        _switchAccountButton.Click += async (_, _) => await SwitchAccountAsync();
         _signOutButton = new MacActionButton("Sign out", primary: false, 110.0, 34.0);
-        _signOutButton.Click += async delegate (object? _, RoutedEventArgs _)
-        {
-            await SignOutAsync();
-        };
+        _signOutButton.Click += async (_, _) => await SignOutAsync();
         _accountActionStatus = MutedText("");
         _permissionsStatus = MutedText("");
         _debugLoggingCheckBox = PlainCheckBox();
         _debugLoggingCheckBox.IsChecked = MacRuntimeDiagnostics.DebugEnabled;
         // The debug switch is local and takes effect immediately. A failure is reported in the
         // permissions status, and the checkbox stays as the user set it.
-        _debugLoggingCheckBox.IsCheckedChanged += delegate
+        _debugLoggingCheckBox.IsCheckedChanged += (_, _) =>
         {
             if (_updatingLocalPreferences)
             {
@@ -178,7 +163,7 @@ internal sealed class MacSettingsPage : Grid
         };
         _forceRelayCheckBox = PlainCheckBox();
         _forceRelayCheckBox.IsChecked = MacRuntimeDiagnostics.ForceRelayOnly;
-        _forceRelayCheckBox.IsCheckedChanged += delegate
+        _forceRelayCheckBox.IsCheckedChanged += (_, _) =>
         {
             if (_updatingLocalPreferences)
             {
@@ -197,49 +182,46 @@ internal sealed class MacSettingsPage : Grid
             }
         };
         _permissionsButton = new MacActionButton("Request permissions", primary: false, 170.0, 34.0);
-        _permissionsButton.Click += async delegate
-        {
-            await RequestPermissionsFromSettingsAsync();
-        };
-        StackPanel stackPanel = new StackPanel
+        _permissionsButton.Click += async (_, _) => await RequestPermissionsFromSettingsAsync();
+        StackPanel sessionTimeoutRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 10.0,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(28.0, 2.0, 0.0, 0.0)
         };
-        stackPanel.Children.Add(_sessionTimeoutComboBox);
-        stackPanel.Children.Add(new TextBlock
+        sessionTimeoutRow.Children.Add(_sessionTimeoutComboBox);
+        sessionTimeoutRow.Children.Add(new TextBlock
         {
             Text = "minutes",
             VerticalAlignment = VerticalAlignment.Center,
             Foreground = Brush("#667085")
         });
-        StackPanel stackPanel3 = new StackPanel
+        StackPanel content = new StackPanel
         {
             Spacing = 16.0,
             MaxWidth = 720.0
         };
-        stackPanel3.Children.Add(new TextBlock
+        content.Children.Add(new TextBlock
         {
             Text = "Settings",
             FontSize = 24.0,
             FontWeight = FontWeight.SemiBold,
             Foreground = Brush("#111827")
         });
-        stackPanel3.Children.Add(new TextBlock
+        content.Children.Add(new TextBlock
         {
             Text = "Application and account preferences.",
             Foreground = Brush("#667085"),
             FontSize = 13.0
         });
-        stackPanel3.Children.Add(_loadStatus);
-        stackPanel3.Children.Add(Section("Interface language", "Choose a language for this Mac. Automatic follows the macOS system language; no account is required.", new StackPanel
+        content.Children.Add(_loadStatus);
+        content.Children.Add(Section("Interface language", "Choose a language for this Mac. Automatic follows the macOS system language; no account is required.", new StackPanel
         {
             Spacing = 8.0,
             Children = { _languageComboBox, _languageSaveStatus }
         }));
-        stackPanel3.Children.Add(Section("Account", "Change or sign out of your MyDeskViewer account. Remote access by Machine ID remains available.", new StackPanel
+        content.Children.Add(Section("Account", "Change or sign out of your MyDeskViewer account. Remote access by Machine ID remains available.", new StackPanel
         {
             Spacing = 8.0,
             Children =
@@ -253,18 +235,18 @@ internal sealed class MacSettingsPage : Grid
                     _accountActionStatus
                 }
         }));
-        stackPanel3.Children.Add(Section("Connection and updates", "These preferences are stored on your MyDeskViewer account and follow you between clients.", new StackPanel
+        content.Children.Add(Section("Connection and updates", "These preferences are stored on your MyDeskViewer account and follow you between clients.", new StackPanel
         {
             Spacing = 10.0,
             Children =
                 {
                     CheckRow(_betaUpdatesCheckBox, "Allow beta updates"),
                     CheckRow(_sessionTimeoutCheckBox, "Disconnect inactive viewer sessions (off = never disconnect)"),
-                    stackPanel,
+                    sessionTimeoutRow,
                     SettingRow("Default connection quality", _qualityComboBox)
                 }
         }));
-        StackPanel stackPanel4 = new StackPanel
+        StackPanel clipboardBody = new StackPanel
         {
             Spacing = 8.0,
             Children =
@@ -273,18 +255,18 @@ internal sealed class MacSettingsPage : Grid
                     CheckRow(_clipboardNotifyCheckBox, "Always show Copy notification")
                 }
         };
-        stackPanel3.Children.Add(Section("Mac diagnostics and permissions", "These switches are LOCAL to this Mac; no account sync or app restart is needed for Debug. Relay-only is for VMware/NAT diagnostics and affects new sessions.", new StackPanel
+        content.Children.Add(Section("Mac diagnostics and permissions", "These switches are LOCAL to this Mac; no account sync or app restart is needed for Debug. Relay-only is for VMware/NAT diagnostics and affects new sessions.", new StackPanel
         {
             Spacing = 9.0,
             Children = { CheckRow(_debugLoggingCheckBox, "Enable debug logging (live)"), CheckRow(_forceRelayCheckBox, "Force server RELAY (VMware/NAT)"), _permissionsButton, _permissionsStatus }
         }));
-        stackPanel3.Children.Add(Section("Clipboard", "Synchronize text clipboard during remote sessions. Guest sessions always keep text clipboard available.", stackPanel4));
-        stackPanel3.Children.Add(Section("Two-factor authentication (MFA)", "Protect new account sign-ins with an authenticator app or a recovery code.", new StackPanel
+        content.Children.Add(Section("Clipboard", "Synchronize text clipboard during remote sessions. Guest sessions always keep text clipboard available.", clipboardBody));
+        content.Children.Add(Section("Two-factor authentication (MFA)", "Protect new account sign-ins with an authenticator app or a recovery code.", new StackPanel
         {
             Spacing = 8.0,
             Children = { _mfaStatus, _mfaButton }
         }));
-        stackPanel3.Children.Add(new StackPanel
+        content.Children.Add(new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 12.0,
@@ -295,9 +277,9 @@ internal sealed class MacSettingsPage : Grid
         {
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
-            Content = stackPanel3
+            Content = content
         };
-        base.Children.Add(_scrollViewer);
+        Children.Add(_scrollViewer);
         // The tree is registered again on every refresh, so texts stay translated after a language
         // change.
         MacLocalization.TrackTree(this);
@@ -342,7 +324,7 @@ internal sealed class MacSettingsPage : Grid
             // First throws when no option matches, which would show as a load error. Normalize is
             // relied on to return a profile id from 0 to 10, the range BuildQualityOptions
             // creates.
-            _qualityComboBox.SelectedItem = _qualityOptions.First((QualityOption x) => x.ProfileId == quality);
+            _qualityComboBox.SelectedItem = _qualityOptions.First(x => x.ProfileId == quality);
             int flags = EViewClipboardOptions.Normalize(settings.ClipboardOptions);
             _clipboardSyncCheckBox.IsChecked = EViewClipboardOptions.IsSynchronizationEnabled(flags);
             _clipboardNotifyCheckBox.IsChecked = EViewClipboardOptions.IsAlwaysShowCopyNotificationEnabled(flags);
@@ -350,9 +332,9 @@ internal sealed class MacSettingsPage : Grid
             _mfaEnabled = mfa.Enabled;
             // These status texts are set directly; whether they are translated depends on the
             // localization tracker.
-            _mfaStatus.Text = (mfa.Enabled ? "Enabled." : "Disabled.");
+            _mfaStatus.Text = mfa.Enabled ? "Enabled." : "Disabled.";
             _mfaStatus.Foreground = Brush(mfa.Enabled ? "#1E7A48" : "#667085");
-            _mfaButton.Text = (mfa.Enabled ? "Disable 2FA" : "Enable 2FA");
+            _mfaButton.Text = mfa.Enabled ? "Disable 2FA" : "Enable 2FA";
             _loadStatus.Text = "";
         }
         catch (OperationCanceledException) when (_lifetimeToken.IsCancellationRequested)
@@ -379,11 +361,11 @@ internal sealed class MacSettingsPage : Grid
     /// </summary>
     internal void SetPermissionsNeeded(bool needed, string detail)
     {
-        bool isVisible = _permissionsButton.IsVisible;
+        bool wasVisible = _permissionsButton.IsVisible;
         _permissionsButton.IsVisible = needed;
-        if (isVisible != needed || _permissionsStatus.Text == "")
+        if (wasVisible != needed || _permissionsStatus.Text == "")
         {
-            _permissionsStatus.Text = (needed ? detail : "macOS permissions verified");
+            _permissionsStatus.Text = needed ? detail : "macOS permissions verified";
         }
     }
 
@@ -486,31 +468,31 @@ internal sealed class MacSettingsPage : Grid
         {
             // With no selection, 20 minutes is sent. A selected value is normalised again, so the
             // server never receives a raw combo box value.
-            int valueOrDefault = ((_sessionTimeoutComboBox.SelectedItem is int num) ? EViewSessionTimeout.Normalize(num) : 20);
+            int sessionTimeoutMinutes = _sessionTimeoutComboBox.SelectedItem is int minutes ? EViewSessionTimeout.Normalize(minutes) : 20;
             QualityOption? option = _qualityComboBox.SelectedItem as QualityOption;
             // No selection maps to profile 0, the "Auto" option.
             int profileId = option?.ProfileId ?? 0;
             // The clipboard flags start from 1, then bit 1 (sync) and bit 2 (always show Copy
             // notification) are set or cleared from the checkboxes. With both boxes ticked the
             // value is 3; with neither it is 0.
-            int num2 = 1;
-            num2 = EViewClipboardOptions.SetFlag(num2, 1, _clipboardSyncCheckBox.IsChecked == true);
-            num2 = EViewClipboardOptions.SetFlag(num2, 2, _clipboardNotifyCheckBox.IsChecked == true);
+            int clipboardOptions = 1;
+            clipboardOptions = EViewClipboardOptions.SetFlag(clipboardOptions, EViewClipboardOptions.Synchronization, _clipboardSyncCheckBox.IsChecked == true);
+            clipboardOptions = EViewClipboardOptions.SetFlag(clipboardOptions, EViewClipboardOptions.AlwaysShowCopyNotification, _clipboardNotifyCheckBox.IsChecked == true);
             using api accountApi = MacLoginSessionService.CreateAuthenticatedApi();
             // Every field is marked as specified, so a save overwrites all five account settings
             // with what the page currently shows, including values that failed to load.
             await accountApi.UpdateSettingsAsync(new EViewApiSettingsUpdateRequest
             {
                 AllowBetaUpdatesSpecified = true,
-                AllowBetaUpdates = (_betaUpdatesCheckBox.IsChecked == true),
+                AllowBetaUpdates = _betaUpdatesCheckBox.IsChecked == true,
                 SessionTimeoutEnabledSpecified = true,
-                SessionTimeoutEnabled = (_sessionTimeoutCheckBox.IsChecked == true),
+                SessionTimeoutEnabled = _sessionTimeoutCheckBox.IsChecked == true,
                 SessionTimeoutMinutesSpecified = true,
-                SessionTimeoutMinutes = valueOrDefault,
+                SessionTimeoutMinutes = sessionTimeoutMinutes,
                 DefaultStreamQualityProfileIdSpecified = true,
                 DefaultStreamQualityProfileId = profileId,
                 ClipboardOptionsSpecified = true,
-                ClipboardOptions = num2
+                ClipboardOptions = clipboardOptions
             }, _lifetimeToken);
             _saveStatus.Text = "Saved.";
             _saveStatus.Foreground = Brush("#1E7A48");
@@ -544,8 +526,8 @@ internal sealed class MacSettingsPage : Grid
             // result is ignored, and the refresh in finally is what reflects the new state.
             if (_mfaEnabled)
             {
-                // The settings dialog is used when 2FA is enabled; otherwise the setup flow at 506
-                // is shown.
+                // The settings dialog is used when 2FA is enabled; otherwise the setup flow is
+                // shown.
                 await new MacMfaSettingsWindow(_lifetimeToken).ShowDialog<bool>(_owner);
             }
             else
@@ -616,7 +598,7 @@ internal sealed class MacSettingsPage : Grid
         // Clicking the label toggles the checkbox the same way the box itself would, but only
         // while the box is enabled. Marking the event handled stops it from travelling further up
         // the tree.
-        textBlock.PointerPressed += delegate (object? _, PointerPressedEventArgs e)
+        textBlock.PointerPressed += (_, e) =>
         {
             if (checkBox.IsEnabled)
             {
@@ -702,20 +684,12 @@ internal sealed class MacSettingsPage : Grid
     /// </summary>
     private static List<QualityOption> BuildQualityOptions()
     {
-        List<QualityOption> list = new List<QualityOption>(1);
-        // SetCount sets the length to 1 so the span write at index 0 is valid; the loop then
-        // appends the rest with Add.
-        CollectionsMarshal.SetCount(list, 1);
-        Span<QualityOption> span = CollectionsMarshal.AsSpan(list);
-        int num = 0;
-        span[num] = new QualityOption(0, "Auto");
-        num++;
-        List<QualityOption> list2 = list;
+        List<QualityOption> list = new List<QualityOption> { new QualityOption(0, "Auto") };
         for (int i = 1; i <= 10; i++)
         {
-            list2.Add(new QualityOption(i, $"P{i}"));
+            list.Add(new QualityOption(i, $"P{i}"));
         }
-        return list2;
+        return list;
     }
 
     /// <summary>
