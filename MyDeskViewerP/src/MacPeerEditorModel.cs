@@ -1,11 +1,3 @@
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Layout;
-using Avalonia.Media;
-using elmetix;
-using pl.elmetix.eViewCore;
-
 namespace pl.elmetix.MyDeskViewerP;
 
 /// <summary>
